@@ -1,0 +1,6 @@
+namespace RetroModemBridge.Plugin.AnsiArt;
+
+/// <summary>
+/// DisplayBytes is the rendered output; SourceLength keeps the original file size.
+/// </summary>
+internal sealed record AnsiArtDocument(byte[] DisplayBytes, SauceMetadata? Sauce, long SourceLength);
