@@ -1,19 +1,23 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace RetroModemBridge.Plugin.AnsiArt;
 
 /// <summary>
-/// The catalog behind the browser: year folders and zips of the local art folder, plus the
-/// collections of .ANS files beside them under the year LOCAL.
+/// The catalog behind the browser: the artscene archive's years and packs, downloaded into the
+/// cache when opened (and listed from the cache when the site can't be reached), then the year
+/// folders and zips of the local art folder, plus the collections of .ANS files beside them under
+/// the year LOCAL.
 /// </summary>
-internal sealed class AnsiArtLibraryService
+internal sealed partial class AnsiArtLibraryService
 {
     private const string LocalYear = "LOCAL";
     private const int SauceRecordLength = 128;
     private const int SauceCommentLineLength = 64;
     private static readonly EnumerationOptions AnyCase = new() { MatchCasing = MatchCasing.CaseInsensitive };
+    private static readonly HttpClient Http = new();
     private readonly AnsiArtPluginSettings _settings;
 
     public AnsiArtLibraryService(AnsiArtPluginSettings settings)
@@ -21,39 +25,59 @@ internal sealed class AnsiArtLibraryService
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
     }
 
-    public Task<IReadOnlyList<string>> GetYearsAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<string>> GetYearsAsync(CancellationToken cancellationToken)
     {
-        IReadOnlyList<string> years = GetLocalPacks()
-            .Select(pack => pack.Year)
-            .Distinct()
-            .Order(StringComparer.Ordinal)
-            .ToList();
-        return Task.FromResult(years);
+        var years = await ListOnlineThenLocalAsync(
+            async () => (await GetLinksAsync(_settings.ArtSceneUrl, cancellationToken).ConfigureAwait(false))
+                .Select(link => link.TrimEnd('/'))
+                .Where(IsYear),
+            () => Directory.Exists(_settings.CacheFolder)
+                ? Directory.GetDirectories(_settings.CacheFolder).Select(folder => Path.GetFileName(folder)).Where(IsYear)
+                : [],
+            GetLocalPacks().Select(pack => pack.Year),
+            cancellationToken).ConfigureAwait(false);
+        return years.Distinct().Order(StringComparer.Ordinal).ToList();
     }
 
-    public Task<IReadOnlyList<AnsiArtPack>> GetPacksAsync(string year, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<AnsiArtPack>> GetPacksAsync(string year, CancellationToken cancellationToken)
     {
-        IReadOnlyList<AnsiArtPack> packs = GetLocalPacks().Where(pack => pack.Year == year).ToList();
-        return Task.FromResult(packs);
+        var local = GetLocalPacks().Where(pack => pack.Year == year);
+        if (year == LocalYear)
+        {
+            return local.ToList();
+        }
+
+        var page = new Uri(_settings.ArtSceneUrl + year + "/");
+        return await ListOnlineThenLocalAsync(
+            async () => (await GetLinksAsync(page.AbsoluteUri, cancellationToken).ConfigureAwait(false))
+                .Where(link => link.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+                .Select(link => OnlinePack(year, new Uri(page, link))),
+            () => Zips(Path.Combine(_settings.CacheFolder, year))
+                .Select(path => OnlinePack(year, new Uri(page, Uri.EscapeDataString(Path.GetFileName(path))))),
+            local,
+            cancellationToken).ConfigureAwait(false);
     }
 
-    public Task<IReadOnlyList<AnsiArtFile>> GetFilesAsync(AnsiArtPack pack, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<AnsiArtFile>> GetFilesAsync(AnsiArtPack pack, CancellationToken cancellationToken)
     {
         if (pack.Kind == AnsiArtPackKind.LocalCollection)
         {
-            IReadOnlyList<AnsiArtFile> files = AnsiFiles(pack.LocalPath!)
+            return AnsiFiles(pack.LocalPath!)
                 .Select(path => new FileInfo(path))
                 .Select(info => new AnsiArtFile(info.Name, info.Name, info.Length, info.Length, info.FullName))
                 .ToList();
-            return Task.FromResult(files);
         }
 
-        using var archive = ZipFile.OpenRead(pack.LocalPath!);
-        IReadOnlyList<AnsiArtFile> entries = archive.Entries
+        if (pack.Kind == AnsiArtPackKind.ArtSceneZip)
+        {
+            await DownloadAsync(pack, cancellationToken).ConfigureAwait(false);
+        }
+
+        using var archive = ZipFile.OpenRead(ZipPath(pack));
+        return archive.Entries
             .Where(entry => entry.Name.EndsWith(".ANS", StringComparison.OrdinalIgnoreCase))
             .Select(entry => new AnsiArtFile(entry.FullName, entry.Name, entry.Length, entry.CompressedLength))
             .ToList();
-        return Task.FromResult(entries);
     }
 
     public async Task<AnsiArtDocument> GetDocumentAsync(
@@ -66,7 +90,7 @@ internal sealed class AnsiArtLibraryService
             return ReadDocument(await File.ReadAllBytesAsync(file.LocalPath, cancellationToken).ConfigureAwait(false));
         }
 
-        using var archive = ZipFile.OpenRead(pack.LocalPath!);
+        using var archive = ZipFile.OpenRead(ZipPath(pack));
         var entry = archive.GetEntry(file.EntryName)
             ?? throw new FileNotFoundException($"{file.EntryName} is not in {pack.FileName}.");
         using var memory = new MemoryStream();
@@ -76,6 +100,79 @@ internal sealed class AnsiArtLibraryService
         }
 
         return ReadDocument(memory.ToArray());
+    }
+
+    /// <summary>
+    /// Lists the site, then the local art. When the site can't be reached, the cache stands in
+    /// for it, and the failure is thrown only when nothing at all is left to list.
+    /// </summary>
+    private async Task<List<T>> ListOnlineThenLocalAsync<T>(
+        Func<Task<IEnumerable<T>>> online,
+        Func<IEnumerable<T>> cached,
+        IEnumerable<T> local,
+        CancellationToken cancellationToken)
+    {
+        var items = new List<T>();
+        var localItems = local.ToList();
+        if (_settings.UseOnlineArtSceneLibrary)
+        {
+            try
+            {
+                items.AddRange(await online().ConfigureAwait(false));
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                items.AddRange(cached());
+                if (items.Count == 0 && localItems.Count == 0)
+                {
+                    throw;
+                }
+            }
+        }
+
+        items.AddRange(localItems);
+        return items;
+    }
+
+    private static async Task<IEnumerable<string>> GetLinksAsync(string url, CancellationToken cancellationToken)
+    {
+        var page = await Http.GetStringAsync(url, cancellationToken).ConfigureAwait(false);
+        return HrefPattern().Matches(page).Select(match => match.Groups[1].Value);
+    }
+
+    private AnsiArtPack OnlinePack(string year, Uri downloadUri)
+    {
+        var fileName = Uri.UnescapeDataString(downloadUri.Segments[^1]);
+        return new AnsiArtPack(year, fileName, downloadUri, File.Exists(CachePath(year, fileName)));
+    }
+
+    private string CachePath(string year, string fileName) => Path.Combine(_settings.CacheFolder, year, fileName);
+
+    private string ZipPath(AnsiArtPack pack)
+        => pack.Kind == AnsiArtPackKind.ArtSceneZip ? CachePath(pack.Year, pack.FileName) : pack.LocalPath!;
+
+    /// <summary>
+    /// Downloads a pack that is not cached yet under a temporary name, and moves it into place only
+    /// once it is complete.
+    /// </summary>
+    private async Task DownloadAsync(AnsiArtPack pack, CancellationToken cancellationToken)
+    {
+        var path = ZipPath(pack);
+        if (File.Exists(path))
+        {
+            return;
+        }
+
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var partial = path + ".part";
+        using (var response = await Http.GetAsync(pack.DownloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
+        {
+            response.EnsureSuccessStatusCode();
+            await using var file = File.Create(partial);
+            await response.Content.CopyToAsync(file, cancellationToken).ConfigureAwait(false);
+        }
+
+        File.Move(partial, path, true);
     }
 
     /// <summary>
@@ -108,7 +205,9 @@ internal sealed class AnsiArtLibraryService
 
     private static bool IsYear(string name) => name.Length == 4 && name.All(char.IsAsciiDigit);
 
-    private static string[] Zips(string folder) => Directory.GetFiles(folder, "*.zip", AnyCase);
+    private static IEnumerable<string> Zips(string folder) => Directory.Exists(folder)
+        ? Directory.GetFiles(folder, "*.zip", AnyCase).Order(StringComparer.OrdinalIgnoreCase)
+        : [];
 
     private static IEnumerable<string> AnsiFiles(string folder)
         => Directory.GetFiles(folder, "*.ANS", AnyCase).Order(StringComparer.OrdinalIgnoreCase);
@@ -148,6 +247,9 @@ internal sealed class AnsiArtLibraryService
         var endOfFile = Array.IndexOf(bytes, (byte)0x1A, 0, end);
         return new AnsiArtDocument(bytes[..(endOfFile >= 0 ? endOfFile : end)], sauce, bytes.Length);
     }
+
+    [GeneratedRegex("""href\s*=\s*["']([^"']*)["']""", RegexOptions.IgnoreCase)]
+    private static partial Regex HrefPattern();
 
     private static string Text(ReadOnlySpan<byte> field) => Encoding.Latin1.GetString(field).TrimEnd(' ', '\0');
 }

@@ -25,5 +25,10 @@ public sealed class AnsiArtPluginSettings
     /// </summary>
     public bool UseOnlineArtSceneLibrary { get; set; } = true;
 
+    /// <summary>
+    /// The artscene archive's artpacks listing; years are its subfolders.
+    /// </summary>
+    public string ArtSceneUrl { get; set; } = "http://artscene.textfiles.com/artpacks/";
+
     public bool UseLocalAnsiPacks { get; set; } = true;
 }
