@@ -216,7 +216,7 @@ internal sealed partial class AnsiArtLibraryService
     /// Splits off a trailing SAUCE record, and the comment block before it, and cuts the art at the
     /// first end-of-file mark.
     /// </summary>
-    internal static AnsiArtDocument ReadDocument(byte[] bytes)
+    private static AnsiArtDocument ReadDocument(byte[] bytes)
     {
         var end = bytes.Length;
         SauceMetadata? sauce = null;
