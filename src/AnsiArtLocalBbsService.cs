@@ -354,9 +354,10 @@ internal sealed class AnsiArtLocalBbsService : ILocalBbsService, ILocalBbsRawKey
 
         _selectedYear = pageYears[index - 1];
         _page = 0;
-        // The mode switches before loading, so on failure B returns to years and the old pack list
-        // stays in _packs.
+        // The mode switches and the old pack list is dropped before loading, so on failure B
+        // returns to years and no pack of the year before can be listed or opened.
         _mode = BrowserMode.Packs;
+        _packs.Clear();
         session.WriteText(AnsiArtScreenBuilder.Loading($"Loading artpacks for {_selectedYear}..."));
         try
         {
@@ -398,6 +399,7 @@ internal sealed class AnsiArtLocalBbsService : ILocalBbsService, ILocalBbsRawKey
         _selectedPack = pagePacks[index - 1];
         _page = 0;
         _mode = BrowserMode.Files;
+        _files.Clear();
         // Cached or local packs only open; others are downloaded and indexed first, which can take
         // noticeably longer.
         session.WriteText(AnsiArtScreenBuilder.Loading(

@@ -80,6 +80,33 @@ public sealed class OnlineLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task FailedPackListLeavesNoPacksOfTheYearBefore()
+    {
+        TestArt.Write(Path.Combine(_temp, "art", "1994", "old.zip"), TestArt.Zip(("OLD.ANS", PieceArt)));
+        await StartAsync();
+        await SendAsync("1");
+        await SendAsync("B");
+        _site.Stop();
+
+        Assert.Contains("Could not load artpacks for 1995.", await SendAsync("2"));
+        Assert.Contains("Enter a listed number", await SendAsync("1"));
+    }
+
+    [Fact]
+    public async Task FailedDownloadLeavesNoFilesOfThePackBefore()
+    {
+        TestArt.Write(Path.Combine(_temp, "art", "1995", "local.zip"), TestArt.Zip(("LOCAL.ANS", PieceArt)));
+        await StartAsync();
+        await SendAsync("1");
+        await SendAsync("2");
+        await SendAsync("B");
+        _site.Stop();
+
+        Assert.Contains("Could not open artpack acid pack.ZIP.", await SendAsync("1"));
+        Assert.Contains("Enter a listed number", await SendAsync("1"));
+    }
+
+    [Fact]
     public async Task SiteDownWithNothingCachedShowsTheError()
     {
         _site.Stop();
