@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace RetroModemBridge.Plugin.AnsiArt;
 
 public sealed class AnsiArtPluginSettings

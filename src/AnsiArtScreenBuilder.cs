@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 
 namespace RetroModemBridge.Plugin.AnsiArt;
@@ -218,20 +216,20 @@ internal static class AnsiArtScreenBuilder
     /// pageSize must be positive; with zero, Page returns no items and the count becomes 1 or a
     /// huge cast value. For example, 25 items at 10 per page gives 3 pages.
     /// </summary>
-    private static int TotalPages(int count, int pageSize) => System.Math.Max(1, (int)System.Math.Ceiling(count / (double)pageSize));
-    private static int ClampPage(int page, int totalPages) => System.Math.Clamp(page, 0, System.Math.Max(0, totalPages - 1));
+    private static int TotalPages(int count, int pageSize) => Math.Max(1, (int)Math.Ceiling(count / (double)pageSize));
+    private static int ClampPage(int page, int totalPages) => Math.Clamp(page, 0, Math.Max(0, totalPages - 1));
     private static List<T> Page<T>(IReadOnlyList<T> items, int page, int pageSize)
         => items.Skip(page * pageSize).Take(pageSize).ToList();
 
     private static string ValueOrNone(string? value)
-        => string.IsNullOrWhiteSpace(value) ? "(none)" : value!;
+        => string.IsNullOrWhiteSpace(value) ? "(none)" : value;
 
     internal static string Truncate(string value, int maxLength)
     {
         if (string.IsNullOrEmpty(value)) return string.Empty;
         // The result is exactly maxLength characters, including the "~". For example,
         // Truncate("ABCDEFG", 5) gives "ABCD~". A maxLength of 0 or less still returns "~".
-        return value.Length > maxLength ? value[..System.Math.Max(0, maxLength - 1)] + "~" : value;
+        return value.Length > maxLength ? value[..Math.Max(0, maxLength - 1)] + "~" : value;
     }
 
     private static string FormatBytes(long length)
